@@ -135,7 +135,7 @@ sealed class CallSession
 
     private void Receive(string text)
     {
-        var update = Wire.Parse(text, hasNumber: _number != null);
+        var update = Wire.Parse(text, presence: false, outgoing: _number != null);
         // Updates naming another call's sid are ignored. Updates with no callSid are accepted.
         if (update.ValueKind == JsonValueKind.Undefined || Wire.Text(update, "callSid") is { } sid && sid != this.Id) return;
         string? type = Wire.Text(update, "t");

@@ -33,3 +33,23 @@ public sealed record CallEnd(
     int? Sip = null,
     int? Q850 = null,
     string? Refusal = null);
+
+/// <summary>The device that registers for calls; the server's "registered" echoes its Id.</summary>
+/// <param name="Id">A lowercase hyphenated GUID, the same on every start of this device.</param>
+/// <param name="AppVersion">The app's version, or empty.</param>
+/// <param name="OsVersion">The operating system's version, or empty.</param>
+public sealed record DeviceInfo(string Id, string AppVersion = "", string OsVersion = "")
+{
+    /// <summary>The SDK's own version, not the app's.</summary>
+    public string SdkVersion { get; internal init; } = typeof(DeviceInfo).Assembly.GetName().Version?.ToString(3) ?? "";
+}
+
+/// <summary>What the app's backend grants a device to register with.</summary>
+/// <param name="Signal">The call server's ws or wss URL.</param>
+/// <param name="Ticket">The registration ticket.</param>
+/// <param name="RefreshAt">When to fetch the next grant, in Unix seconds.</param>
+/// <param name="ExpiresAt">When the ticket expires, in Unix seconds.</param>
+public sealed record PresenceGrant(string Signal, string Ticket, long RefreshAt, long ExpiresAt);
+
+/// <summary>Whether the device can receive invites.</summary>
+public enum PresenceState { Unregistered, Registering, Registered }

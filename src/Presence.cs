@@ -166,7 +166,7 @@ internal sealed class Presence(object gate, DeviceInfo device,
     }
 
     private void Receive(string text) {
-        var message = Wire.Parse(text, untrusted: true); var type = Wire.Text(message, "t");
+        var message = Wire.Parse(text, presence: true); var type = Wire.Text(message, "t");
         // While stopping, only "unregistered" matters.
         if (_stopping) { if (type == "unregistered") StopNow(); return; }
         switch (type) {

@@ -5,6 +5,13 @@ using System.Threading.Channels;
 
 namespace BrideDex;
 
+/// <summary>One signalling WebSocket; callbacks run on the socket's own thread.</summary>
+internal interface ISignalSocket {
+    void Start(Action opened, Action<string> received, Action<int> closed);
+    void Send(string text);
+    void Close(int code);
+}
+
 /// <summary>
 /// closed runs once when Run ends, even if connecting fails, with 1006 unless the server sent a
 /// close code.

@@ -11,6 +11,9 @@ public sealed class VoiceException : Exception
     /// <summary>The server's code, when the failure carries one.</summary>
     public int? ServerCode { get; }
 
+    public VoiceException(int code, string? message)
+        : base(message is null ? $"{Name(code)} ({code})" : $"{Name(code)} ({code}): {message}") => Code = code;
+
     /// <summary>
     /// Maps a canonical error code to its readable name. Any code not listed, including zero or
     /// negative values, falls through to "UnknownError", so an unrecognised code never throws.

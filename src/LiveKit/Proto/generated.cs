@@ -1,22 +1,7 @@
 namespace LiveKit.Proto {
-  /// <summary>
-  /// This is a protobuf enum. The zero member is what an unset field reads as, and the numbers are
-  /// wire values, so members must never be renumbered or reused. OriginalName keeps the schema name
-  /// used by Google.Protobuf's JSON formatting and reflection.
-  /// </summary>
-  public enum AudioSourceType {
-    [global::Google.Protobuf.Reflection.OriginalNameAttribute("AUDIO_SOURCE_NATIVE")]
-    AudioSourceNative = 0,
-    [global::Google.Protobuf.Reflection.OriginalNameAttribute("AUDIO_SOURCE_PLATFORM")]
-    AudioSourcePlatform = 1,
-  }
-
-  public enum AudioStreamType {
-    [global::Google.Protobuf.Reflection.OriginalNameAttribute("AUDIO_STREAM_NATIVE")]
-    AudioStreamNative = 0,
-    [global::Google.Protobuf.Reflection.OriginalNameAttribute("AUDIO_STREAM_HTML")]
-    AudioStreamHtml = 1,
-  }
+  // Each enum here is a protobuf enum. The zero member is what an unset field reads as, and the
+  // numbers are wire values, so members must never be renumbered or reused. OriginalName keeps the
+  // schema name used by Google.Protobuf's JSON formatting and reflection.
 
   /// <summary>
   /// The members are consecutive numbers from 0 to 6 and cannot be combined as bit flags. TfStereo
