@@ -55,11 +55,13 @@ std::map<uint64_t, Owned> handles;
 std::map<std::string, std::vector<std::shared_ptr<Participant>>> rooms;
 uint64_t last_handle = 0, last_sid = 0;
 
-// Events go out in order on one thread of their own, as the real library's do.
+// Events go out in order on one thread of their own, as the real library's do. The queue is
+// never destroyed: that thread still waits on it at exit, and destroying a condition variable
+// with a waiter blocks the process's exit for good.
 Callback callback = nullptr;
-std::mutex queue_lock;
-std::condition_variable queue_filled;
-std::deque<std::string> queue;
+std::mutex &queue_lock = *new std::mutex;
+std::condition_variable &queue_filled = *new std::condition_variable;
+std::deque<std::string> &queue = *new std::deque<std::string>;
 
 uint64_t Own(Owned owned) {
     handles[++last_handle] = std::move(owned);
