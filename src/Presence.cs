@@ -201,9 +201,9 @@ internal sealed class Presence(object gate, DeviceInfo device,
 
     private void SchedulePing() {
         _ping.Arm(TimeSpan.FromSeconds(_heartbeat), () => {
-            // A gap of 30 s or more between ticks means the process was suspended; reconnect from
-            // scratch.
-            if (Now - _lastTick >= 30_000) { Wake(); return; }
+            // A tick 20 s or more behind its heartbeat means the process was suspended; reconnect
+            // from scratch.
+            if (Now - _lastTick >= _heartbeat * 1000L + 20_000) { Wake(); return; }
             _lastTick = Now;
             // At most one ping is outstanding; no pong within 5 s closes the socket.
             if (_awaitingPong is null) {

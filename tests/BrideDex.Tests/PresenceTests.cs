@@ -111,12 +111,13 @@ public sealed class PresenceTests
     }
 
     [Theory]
-    [InlineData(29, null)]
-    [InlineData(30, 4000)]
-    public async Task ATickThirtySecondsLateReconnects(int late, int? closed)
+    [InlineData(10, 29, null)]
+    [InlineData(10, 30, 4000)]
+    [InlineData(30, 30, null)]
+    public async Task ATickTwentySecondsBehindItsHeartbeatReconnects(int heartbeat, int late, int? closed)
     {
         var socket = await Start();
-        Register(socket, heartbeat: 10);
+        Register(socket, heartbeat: heartbeat);
         _time.Advance(TimeSpan.FromSeconds(late));
         Assert.Equal(closed, socket.ClosedWith);
     }
