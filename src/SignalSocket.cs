@@ -45,7 +45,9 @@ internal sealed class SignalSocket(string url) : ISignalSocket {
             var reader = Read(socket, received);
             var writer = Write(socket);
             if (await Task.WhenAny(reader, writer).ConfigureAwait(false) == reader) code = await reader.ConfigureAwait(false);
-            else await writer.ConfigureAwait(false);
+            // The writer ends first only on Close: the reader waits out the server's close reply,
+            // within Close's 1 s grace.
+            else { await writer.ConfigureAwait(false); code = await reader.ConfigureAwait(false); }
             _stop.Cancel();
             await Task.WhenAll(reader, writer).ConfigureAwait(false);
         } catch (Exception exception) when (exception is WebSocketException or HttpRequestException
