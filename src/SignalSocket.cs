@@ -62,13 +62,13 @@ internal sealed class SignalSocket(string url) : ISignalSocket {
     }
 
     private async Task<int> Read(ClientWebSocket socket, Action<string> received) {
-        // One byte over the limit lets an over-long message show as used > 16_384.
-        var buffer = new byte[16_385]; var used = 0; var discard = false;
+        // One byte over the limit lets an over-long message show as used > Wire.MaxFrame.
+        var buffer = new byte[Wire.MaxFrame + 1]; var used = 0; var discard = false;
         while (!_stop.IsCancellationRequested) {
             var result = await socket.ReceiveAsync(buffer.AsMemory(used), _stop.Token).ConfigureAwait(false);
             if (result.MessageType == WebSocketMessageType.Close) return (int?)socket.CloseStatus ?? 1006;
             // Binary or over-long messages are read to their end and dropped.
-            used += result.Count; discard |= used > 16_384 || result.MessageType != WebSocketMessageType.Text;
+            used += result.Count; discard |= used > Wire.MaxFrame || result.MessageType != WebSocketMessageType.Text;
             if (result.EndOfMessage) {
                 if (!discard) {
                     // Invalid UTF-8 is dropped.
