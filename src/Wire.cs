@@ -161,8 +161,8 @@ internal static class Wire {
 			var category = Rune.GetUnicodeCategory(rune);
 			// Decimal digits of any script are appended as ASCII digits.
 			if (category == UnicodeCategory.DecimalDigitNumber) builder.Append((int)Rune.GetNumericValue(rune));
-			else if (rune.Value is 44 or 59 or 80 or 87 or 88 or 112 or 119 or 120) break;
-			else if (!Rune.IsWhiteSpace(rune) && category is not (UnicodeCategory.Format or UnicodeCategory.DashPunctuation) && rune.Value is not (40 or 41 or 46 or 47 or 91 or 93 or 0x2212)) builder.Append(rune);
+			else if (rune.Value is ',' or ';' or 'P' or 'W' or 'X' or 'p' or 'w' or 'x') break;
+			else if (!Rune.IsWhiteSpace(rune) && category is not (UnicodeCategory.Format or UnicodeCategory.DashPunctuation) && rune.Value is not ('(' or ')' or '.' or '/' or '[' or ']' or '\u2212')) builder.Append(rune);
 		}
 		var number = builder.ToString();
 		// The result must be an optional leading + followed by digits, with at most 31 chars in
