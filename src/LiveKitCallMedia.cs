@@ -78,7 +78,7 @@ public sealed class LiveKitCallMedia : ICallMedia, IDisposable
             // target.
             ffi.Rooms[_room] = OnRoom;
             Ffi.Request(new FfiRequest { ReadyForRoomEvent = new ReadyForRoomEventRequest { RoomHandle = _room } });
-            var source = Ffi.Request(new FfiRequest { NewAudioSource = new NewAudioSourceRequest { Type = AudioSourceType.AudioSourceNative, SampleRate = (uint)SampleRate, NumChannels = 1, QueueSizeMs = 0 } });
+            var source = Ffi.Request(new FfiRequest { NewAudioSource = new NewAudioSourceRequest { Type = AudioSourceType.AudioSourceNative, SampleRate = SampleRate, NumChannels = 1, QueueSizeMs = 0 } });
             _audioSource = source.NewAudioSource.Source.Handle.Id;
             lock (_gate)
             {
@@ -135,7 +135,7 @@ public sealed class LiveKitCallMedia : ICallMedia, IDisposable
                         {
                             SourceHandle = _audioSource,
                             RequestAsyncId = id,
-                            Buffer = new AudioFrameBufferInfo { DataPtr = pointer, SampleRate = (uint)SampleRate, NumChannels = 1, SamplesPerChannel = (uint)FrameSamples }
+                            Buffer = new AudioFrameBufferInfo { DataPtr = pointer, SampleRate = SampleRate, NumChannels = 1, SamplesPerChannel = FrameSamples }
                         }
                     }, CancellationToken.None).ConfigureAwait(false);
                     if (response.CaptureAudioFrame.HasError)
@@ -180,7 +180,7 @@ public sealed class LiveKitCallMedia : ICallMedia, IDisposable
                     // A resubscription with the same sid first releases the earlier stream and
                     // track handles.
                     RemoveStream(sid);
-                    var stream = Ffi.Request(new FfiRequest { NewAudioStream = new NewAudioStreamRequest { TrackHandle = track, Type = AudioStreamType.AudioStreamNative, SampleRate = (uint)SampleRate, NumChannels = 1, FrameSizeMs = 10 } }).NewAudioStream.Stream.Handle.Id;
+                    var stream = Ffi.Request(new FfiRequest { NewAudioStream = new NewAudioStreamRequest { TrackHandle = track, Type = AudioStreamType.AudioStreamNative, SampleRate = SampleRate, NumChannels = 1, FrameSizeMs = 10 } }).NewAudioStream.Stream.Handle.Id;
                     _streams[sid] = (stream, track, subscribed.ParticipantIdentity);
                     retained = true;
                     _ffi!.Streams[stream] = OnAudio;
