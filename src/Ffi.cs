@@ -61,9 +61,8 @@ sealed class Ffi
                 {
                     // The response bytes belong to the handle. They are parsed into a managed copy
                     // before the finally block drops it.
-                    var parsed = FfiResponse.Parser.ParseFrom(
+                    return FfiResponse.Parser.ParseFrom(
                         new ReadOnlySpan<byte>((void*)response, checked((int)responseSize)));
-                    return parsed;
                 }
                 finally { Drop(handle); }
             }
