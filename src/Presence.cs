@@ -181,7 +181,7 @@ internal sealed class Presence(object gate, DeviceInfo device,
                 // Refresh fires 60 s before expiry, clamped to 0..24 h: expires 2000 s at
                 // ServerNow 1_000_000 ms gives 940_000 ms.
                 _refresh.Arm(TimeSpan.FromMilliseconds(Math.Clamp((expires - 60) * 1000d - ServerNow, 0, 86_400_000)), () => {
-                    var l = _lifetime; var s = _socket; if (l != null && s != null) _ = GetGrant(l.Token, s, 0);
+                    var lifetime = _lifetime; var socket = _socket; if (lifetime != null && socket != null) _ = GetGrant(lifetime.Token, socket, 0);
                 }); SetState(PresenceState.Registered); break;
             case "pong":
                 _clockOffset = Wire.Number(message, "serverTime") - Now;
