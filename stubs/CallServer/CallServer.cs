@@ -109,7 +109,7 @@ sealed class Switchboard(string mediaUrl)
         var peer = new Peer(socket, signal);
         lock (_gate) _peers.Add(peer);
         var writer = peer.Write();
-        var buffer = new byte[16_384];
+        var buffer = new byte[Wire.MaxFrame];
         try
         {
             while (true)
