@@ -140,6 +140,8 @@ public sealed class JobTests : IAsyncLifetime
         callee.Pcm.Heard.Clear();
         caller.Pcm.Heard.Clear();
         await HearEachOther(caller, callee);
+        // Media never stopped; digits go through once the caller's signalling has resumed.
+        await LiveKitCallMediaTests.Until(() => caller.Call!.SendDigits("1"));
         callee.Call!.Hangup();
         await caller.Saw("ended remote_hangup");
     }
